@@ -17,6 +17,8 @@ namespace GitHubPagesGenerator
     {
         private const string ExtensionHtml = "html";
 
+        private readonly Dictionary<string, string> _joinedSources = new Dictionary<string, string>();
+
         public void Render(string inputDirectory, string sitemapJsonPath, string outputDirectory,
             string subtitle, bool fullWidth)
         {
@@ -52,14 +54,15 @@ namespace GitHubPagesGenerator
                     continue;
 
                 var newInputFile =
-                    Path.Combine(inputDirectory, firstSite.Source);
+                    Path.GetFullPath(Path.Combine(inputDirectory, firstSite.Source));
 
                 foreach (var joinSource in joinedUspSite)
                 {
                     var rightSide = Path.Combine(inputDirectory, joinSource);
 
-                    File.AppendAllText(newInputFile,
-                        Environment.NewLine + Environment.NewLine + File.ReadAllText(rightSide));
+                    _joinedSources.TryGetValue(newInputFile, out var joined);
+                    _joinedSources[newInputFile] =
+                        joined + Environment.NewLine + Environment.NewLine + File.ReadAllText(rightSide);
                 }
 
             }
@@ -87,7 +90,7 @@ namespace GitHubPagesGenerator
 
             var cBasicTemplateModel = new BasicTemplateModel(sites)
             {
-                CurrentTarget = sites.First(x => x.Source == siteSource).Target,
+                CurrentTarget = Flatten(sites).First(x => x.Source == siteSource).Target,
                 Subtitle = subtitle,
                 FullWidth = singleColumn,
             };
@@ -101,8 +104,9 @@ namespace GitHubPagesGenerator
             Console.WriteLine("  Render site '" + site.Title + "' (" + siteSource + ") to: " + pathForHtml);
             
             var key = pathForHtml;
+            _joinedSources.TryGetValue(inputFileFullPath, out var joinedSources);
             var template = "@{ Layout = \"BasicTemplate.cshtml\"; }\r\n" +
-                           PrepareMarkdownForRendering(sr.ReadToEnd(), singleColumn);
+                           PrepareMarkdownForRendering(sr.ReadToEnd() + joinedSources, singleColumn);
 
             Razor.Compile<BasicTemplateModel>(template, key);
 

@@ -10,7 +10,7 @@ namespace GitHubPagesGenerator.Tests
     public class ProgramTests : IDisposable
     {
         private static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-        private static readonly string[] Pages = { "index.html", "guide.html", "about.html" };
+        private static readonly string[] Pages = { "index.html", "guide.html", "about.html", "contact.html" };
 
         private readonly string _site = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
@@ -39,7 +39,7 @@ namespace GitHubPagesGenerator.Tests
             foreach (var page in Pages)
             {
                 var html = Read("output/" + page);
-                Assert.All(new[] { "Home", "Guide", "Install", "Usage", "About" },
+                Assert.All(new[] { "Home", "Guide", "Install", "Usage", "About", "Contact" },
                     title => Assert.Contains(">" + title + "</a>", html));
                 Assert.Matches($"<li class=\"current\">\\s*<a href=\"{page}\">", html);
                 Assert.Contains("<title>docs</title>", html);
@@ -56,7 +56,7 @@ namespace GitHubPagesGenerator.Tests
             Assert.Contains("<section id=\"install\">", guide);
             Assert.Contains("Install mono-complete.", guide);
             Assert.Contains("Start HtmlGenerator.exe", guide);
-            Assert.Contains("Install mono-complete.", Read("guide.md"));
+            Assert.Equal(File.ReadAllText(Path.Combine(BaseDirectory, "example", "guide.md")), Read("guide.md"));
             Assert.False(File.Exists(Path.Combine(_site, "output", "install.html")));
 
             Assert.Equal(Read("content/assets/site.css"), Read("output/assets/site.css"));
