@@ -41,28 +41,28 @@ namespace GitHubPagesGenerator
             var content = sr.ReadToEnd();
             var sites = new JavaScriptSerializer().Deserialize<SitemapNode[]>(content).ToList();
 
-            var sitesGroupedBySource = Flatten(sites)
+            var sitesGroupedByTarget = Flatten(sites)
                 .DistinctBy(x => x.Source)
                 .GroupBy(x => x.TargetWithoutAnchor);
 
-            foreach (var siteGroup in sitesGroupedBySource)
+            foreach (var siteGroup in sitesGroupedByTarget)
             {
-                var joinedUspSite = siteGroup.Skip(1).Select(x => x.Source).ToList();
+                var sourcesToJoin = siteGroup.Skip(1).Select(x => x.Source).ToList();
 
                 var firstSite = siteGroup.FirstOrDefault();
                 if (firstSite?.Source == null)
                     continue;
 
-                var newInputFile =
+                var firstSourcePath =
                     Path.GetFullPath(Path.Combine(inputDirectory, firstSite.Source));
 
-                foreach (var joinSource in joinedUspSite)
+                foreach (var joinSource in sourcesToJoin)
                 {
-                    var rightSide = Path.Combine(inputDirectory, joinSource);
+                    var joinSourcePath = Path.Combine(inputDirectory, joinSource);
 
-                    _joinedSources.TryGetValue(newInputFile, out var joined);
-                    _joinedSources[newInputFile] =
-                        joined + Environment.NewLine + Environment.NewLine + File.ReadAllText(rightSide);
+                    _joinedSources.TryGetValue(firstSourcePath, out var joined);
+                    _joinedSources[firstSourcePath] =
+                        joined + Environment.NewLine + Environment.NewLine + File.ReadAllText(joinSourcePath);
                 }
 
             }
@@ -71,7 +71,7 @@ namespace GitHubPagesGenerator
         }
 
         private void RenderHtml(SitemapNode site, List<SitemapNode> sites, string inputDirectory,
-            string workingDirectory, string subtitle, bool singleColumn)
+            string outputDirectory, string subtitle, bool singleColumn)
         {
             if (site.Source == null)
             {
@@ -88,7 +88,7 @@ namespace GitHubPagesGenerator
                 return;
             }
 
-            var cBasicTemplateModel = new BasicTemplateModel(sites)
+            var model = new BasicTemplateModel(sites)
             {
                 CurrentTarget = Flatten(sites).First(x => x.Source == siteSource).Target,
                 Subtitle = subtitle,
@@ -96,21 +96,20 @@ namespace GitHubPagesGenerator
             };
 
             var pathForHtml =
-                Path.GetFullPath(Path.Combine(workingDirectory, Path.ChangeExtension(site.Target, ExtensionHtml)));
+                Path.GetFullPath(Path.Combine(outputDirectory, Path.ChangeExtension(site.Target, ExtensionHtml)));
 
             using var sr = new StreamReader(inputFileFullPath);
             using var sw = new StreamWriter(pathForHtml);
 
             Console.WriteLine("  Render site '" + site.Title + "' (" + siteSource + ") to: " + pathForHtml);
             
-            var key = pathForHtml;
             _joinedSources.TryGetValue(inputFileFullPath, out var joinedSources);
             var template = "@{ Layout = \"BasicTemplate.cshtml\"; }\r\n" +
                            PrepareMarkdownForRendering(sr.ReadToEnd() + joinedSources, singleColumn);
 
-            Razor.Compile<BasicTemplateModel>(template, key);
+            Razor.Compile<BasicTemplateModel>(template, pathForHtml);
 
-            var result = Razor.Run(key, cBasicTemplateModel);
+            var result = Razor.Run(pathForHtml, model);
 
             sw.WriteLine(result);
         }
