@@ -62,14 +62,14 @@ namespace GitHubPagesGenerator
                 .BuildConfiguration();
 
             var parser = new CommandLineParser(configuration);
-            var args2 = parser.Parse(args);
+            var parseResult = parser.Parse(args);
 
-            if (!args2.Succeeded)
+            if (!parseResult.Succeeded)
             {
                 var usageComposer = new UsageComposer(configuration);
 
                 var usage = usageComposer.Compose();
-                Console.WriteLine(args2.Message);
+                Console.WriteLine(parseResult.Message);
 
                 Console.WriteLine("usage: " + usage.Arguments);
                 Console.WriteLine("options");

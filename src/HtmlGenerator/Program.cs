@@ -79,10 +79,10 @@ namespace GitHubPagesGenerator
             }
 
             //Copy all the files & Replaces any files with the same name
-            foreach (string newPath in Directory.GetFiles(sourceDir, "*.*", SearchOption.AllDirectories))
+            foreach (string filePath in Directory.GetFiles(sourceDir, "*.*", SearchOption.AllDirectories))
             {
-                string newPath2 = newPath.Replace(sourceDir, destDir);
-                File.Copy(newPath, newPath2, true);
+                string newFilePath = filePath.Replace(sourceDir, destDir);
+                File.Copy(filePath, newFilePath, true);
             }
         }
 
