@@ -1,17 +1,17 @@
-using GitHubPagesGenerator;
+using System.Collections.Generic;
 
 namespace GitHubPagesGenerator
 {
     public class BasicTemplateModel
     {
-        private readonly System.Collections.Generic.List<SitemapNode> _sites;
+        private readonly List<SitemapNode> _sites;
 
-        public BasicTemplateModel(System.Collections.Generic.List<SitemapNode> sites)
+        public BasicTemplateModel(List<SitemapNode> sites)
         {
             _sites = sites;
         }
 
-        public System.Collections.Generic.List<SitemapNode> Sitemap => _sites;
+        public List<SitemapNode> Sitemap => _sites;
 
         public string CurrentTarget { get; set; }
 
